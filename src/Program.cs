@@ -94,6 +94,7 @@ namespace brinevo
         private string fileControlJson = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), @"Youtu", @"fileControl.json");
         private bool haveInternetConnection = false;
         private bool launchAtStartup = true;
+        private object fileControlLock = new object();
 
         [DllImport("user32.dll", EntryPoint = "SystemParametersInfo", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
         static extern int SystemParametersInfo(int uAction, int uParam, string lpvParam, int fuWinIni);
@@ -528,6 +529,7 @@ namespace brinevo
 
                     curIndex = fControl.Index;
                     defaultIntervalMin = fControl.Period;
+                    flagIntervalMin = fControl.Period;
                     launchAtStartup = fControl.LaunchAtStartup;
 
                     for (int i = 0; i < fControl.Files.Count; i++)
@@ -584,7 +586,7 @@ namespace brinevo
             {
                 foreach (string filePath in filePaths)
                 {
-                    var filePathResult = filePath.Replace("Youtu", @"Youtu\archive");
+                    var filePathResult = Path.Combine(archivePath, Path.GetFileName(filePath));
 
                     try
                     {
@@ -615,8 +617,11 @@ namespace brinevo
                     string fileName = Regex.Replace(url, @"http(.*)?collections/", "").Replace("/", "_");
 
                     tryDownloading(url);
-                    wallpaperImages.Add(fileName);
-                    wallpaperIds.Add(ids[urls.IndexOf(url)]);
+                    lock (fileControlLock)
+                    {
+                        wallpaperImages.Add(fileName);
+                        wallpaperIds.Add(ids[urls.IndexOf(url)]);
+                    }
 
                     if (!initialized)
                     {
@@ -656,22 +661,25 @@ namespace brinevo
 
         private void writeFileControlJson()
         {
-            FileControl obj = new FileControl();
-            obj.Index = curIndex;
-            obj.Files = wallpaperImages;
-            obj.Period = flagIntervalMin;
-            obj.Ids = wallpaperIds;
-            obj.LaunchAtStartup = launchAtStartup;
-
-            string json = JsonConvert.SerializeObject(obj);
-            FileInfo file = new FileInfo(fileControlJson);
-
-            if (File.Exists(fileControlJson))
+            lock (fileControlLock)
             {
-                file.Attributes &= ~FileAttributes.Hidden;
+                FileControl obj = new FileControl();
+                obj.Index = curIndex;
+                obj.Files = wallpaperImages;
+                obj.Period = flagIntervalMin;
+                obj.Ids = wallpaperIds;
+                obj.LaunchAtStartup = launchAtStartup;
+
+                string json = JsonConvert.SerializeObject(obj);
+                FileInfo file = new FileInfo(fileControlJson);
+
+                if (File.Exists(fileControlJson))
+                {
+                    file.Attributes &= ~FileAttributes.Hidden;
+                }
+                File.WriteAllText(fileControlJson, json);
+                file.Attributes = file.Attributes | FileAttributes.Hidden;
             }
-            File.WriteAllText(fileControlJson, json);
-            file.Attributes = file.Attributes | FileAttributes.Hidden;
         }
 
         protected override void OnLoad(EventArgs e)
