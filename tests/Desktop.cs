@@ -24,6 +24,8 @@ namespace brinevo.Tests
         public readonly string Edition;
         // the one thread of the windows, as the program has it: Mono's X11 driver takes no second one
         public readonly Control UI = new Control();
+        // exceptions that ended a thread of the program: the test host lets it run on, Windows would end it
+        public readonly List<object> Unhandled = new List<object>();
         private Process feed;
         private List<string> views = new List<string>();
 
@@ -32,6 +34,7 @@ namespace brinevo.Tests
             Edition = Path.Combine(Home, "edition");
             Directory.CreateDirectory(Edition);
             Environment.SetEnvironmentVariable("HOME", Home);
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => Unhandled.Add(e.ExceptionObject);
             Thread ui = new Thread(() =>
             {
                 UI.CreateControl();
@@ -73,7 +76,7 @@ namespace brinevo.Tests
             });
         }
 
-        // the feed's edition back to the three photos of stubs/photos, no wallpaper and no view counted
+        // the feed's edition back to the three photos of stubs/photos; no wallpaper, view or exception
         public void Reset()
         {
             foreach (string photo in Directory.GetFiles(Edition))
@@ -85,6 +88,7 @@ namespace brinevo.Tests
                 File.Copy(photo, Path.Combine(Edition, Path.GetFileName(photo)));
             }
             File.Delete(Path.Combine(Home, ".wallpaper"));
+            Unhandled.Clear();
             lock (views)
             {
                 views.Clear();

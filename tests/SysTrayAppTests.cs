@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Windows.Forms;
 
 using Microsoft.Win32;
@@ -12,7 +11,7 @@ using Xunit;
 namespace brinevo.Tests
 {
     // The program's jobs, one after another (xunit runs the tests of one class in turn)
-    public class SysTrayAppTests : IClassFixture<Desktop>
+    public class SysTrayAppTests : IClassFixture<Desktop>, IDisposable
     {
         private const string Run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         private Desktop desktop;
@@ -23,6 +22,11 @@ namespace brinevo.Tests
             this.desktop = desktop;
             program = new Program(desktop.UI, Path.Combine(desktop.Home, Guid.NewGuid().ToString("N"), "Pictures"));
             desktop.Reset();
+        }
+
+        public void Dispose()
+        {
+            Assert.Empty(desktop.Unhandled);
         }
 
         // waits for the three photos of the edition, each listed with its id
@@ -67,6 +71,7 @@ namespace brinevo.Tests
             AssertShown(saved, 0);
             program.Stop();
         }
+
         [Fact]
         public void RestartOnTheSameEditionRestoresTheStateAndDropsWhatIsNotAJpeg()
         {
@@ -166,17 +171,14 @@ namespace brinevo.Tests
             program.Start();
             Synced();
             program.Stop();
-            IWebProxy feed = WebRequest.DefaultWebProxy;
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Desktop.FreePort());
-            try
+            // a feed with no photos counts as no connection, as one that cannot be reached does
+            // (after its delay, which keeps the first rotation a minute away as online)
+            foreach (string photo in Directory.GetFiles(desktop.Edition))
             {
-                // Start waits for the whole menu, enabled
-                program.Start();
+                File.Delete(photo);
             }
-            finally
-            {
-                WebRequest.DefaultWebProxy = feed;
-            }
+            // Start waits for the whole menu, enabled
+            program.Start();
             program.Stop();
         }
 
