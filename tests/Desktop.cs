@@ -79,6 +79,12 @@ namespace brinevo.Tests
         // the feed's edition back to the three photos of stubs/photos; no wallpaper, view or exception
         public void Reset()
         {
+            // the runs of earlier tests still sync at the top of the hour, and set the static initialized
+            // as they do: no test runs near it
+            while (DateTime.Now.Minute >= 58 || DateTime.Now.Minute == 0 || (DateTime.Now.Minute == 1 && DateTime.Now.Second < 30))
+            {
+                Thread.Sleep(1000);
+            }
             foreach (string photo in Directory.GetFiles(Edition))
             {
                 File.Delete(photo);
