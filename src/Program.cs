@@ -370,7 +370,9 @@ namespace brinevo
                     if
                         (wallpaperImages.Count > 0)
                     {
-                        curWallpaper = wallpaperImages[(index + 1) % wallpaperImages.Count];
+                        index = index % wallpaperImages.Count;
+                        curIndex = index;
+                        curWallpaper = wallpaperImages[index];
 
                     }
                     else
@@ -531,6 +533,8 @@ namespace brinevo
                     defaultIntervalMin = fControl.Period;
                     flagIntervalMin = fControl.Period;
                     launchAtStartup = fControl.LaunchAtStartup;
+                    wallpaperImages.Clear();
+                    wallpaperIds.Clear();
 
                     for (int i = 0; i < fControl.Files.Count; i++)
                     {
@@ -551,6 +555,11 @@ namespace brinevo
                                 Console.WriteLine("Unable to delete file");
                             }
                         }
+                    }
+
+                    if (curIndex >= wallpaperImages.Count)
+                    {
+                        curIndex = 0;
                     }
 
                     if (wallpaperImages.Count == 0)
@@ -614,7 +623,7 @@ namespace brinevo
                 new ParallelOptions { MaxDegreeOfParallelism = 10 },
                 (url) =>
                 {
-                    string fileName = Regex.Replace(url, @"http(.*)?collections/", "").Replace("/", "_");
+                    string fileName = Path.GetFileName(Regex.Replace(url, @"http(.*)?collections/", "").Replace("/", "_"));
 
                     tryDownloading(url);
                     lock (fileControlLock)
@@ -640,9 +649,9 @@ namespace brinevo
             Console.WriteLine("Finished downloading all photos");
         }
 
-        private void tryDownloading(string url)
+        private void tryDownloading(string url, int attempts = 3)
         {
-            string fileName = Regex.Replace(url, @"http(.*)?collections/", "").Replace("/", "_");
+            string fileName = Path.GetFileName(Regex.Replace(url, @"http(.*)?collections/", "").Replace("/", "_"));
             string downloadFilePath = Path.Combine(downloadPath, fileName);
             using
             (WebClient client = new WebClient())
@@ -654,7 +663,10 @@ namespace brinevo
                 catch
                 {
                     Console.WriteLine("Unable to download photo...");
-                    tryDownloading(url);
+                    if (attempts > 1)
+                    {
+                        tryDownloading(url, attempts - 1);
+                    }
                 }
             }
         }

@@ -61,6 +61,16 @@ namespace brinevo.Tests
         }
 
         [Fact]
+        public void APhotoThatCannotBeDownloadedIsGivenUp()
+        {
+            // listed, but a folder: the feed answers 404
+            Directory.CreateDirectory(Path.Combine(desktop.Edition, "gone.jpg"));
+            program.Start();
+            program.WaitForSaved(saved => saved.Files.Count == 4);
+            program.Stop();
+        }
+
+        [Fact]
         public void PreviousAndNextWrapAround()
         {
             program.Start();
@@ -201,15 +211,22 @@ namespace brinevo.Tests
         }
 
         [Fact]
-        public void RotationShowsThePhotoAtTheSavedIndexAMinuteAfterTheStart()
+        public void RotationAMinuteAfterARestartShowsTheSavedPhotoOrWrapsPastOneThatIsGone()
         {
             program.Start();
             FileControl saved = Synced();
+            program.Click(Item(1));
+            AssertShown(saved, 2);
+            program.Stop();
+            File.Delete(Path.Combine(program.Photos, saved.Files[2]));
+
+            program.Start();
+            Desktop.WaitFor(() => desktop.Views(saved.Ids[0]) == 1, 90);
+            Assert.Equal(Path.Combine(program.Photos, saved.Files[0]), desktop.Wallpaper);
+            // the sync that the first change started has restored the same edition: each photo listed once
+            program.Stop();
             program.Click(Item(2));
-            AssertShown(saved, 1);
-            File.Delete(Path.Combine(desktop.Home, ".wallpaper"));
-            Desktop.WaitFor(() => desktop.Views(saved.Ids[1]) == 2, 90);
-            Assert.Equal(Path.Combine(program.Photos, saved.Files[1]), desktop.Wallpaper);
+            Assert.Equal(saved.Files.Take(2), program.WaitForSaved(now => now.Index == 1).Files);
             program.Stop();
         }
 
@@ -218,10 +235,19 @@ namespace brinevo.Tests
         {
             program.Start();
             FileControl saved = Synced();
+            // the third photo takes the second one's place: it is shown and counted at that index
             File.Delete(Path.Combine(program.Photos, saved.Files[1]));
             program.Click(Item(2));
-            Assert.True(File.Exists(desktop.Wallpaper));
-            Assert.DoesNotContain(saved.Files[1], program.WaitForSaved(now => now.Files.Count == 2).Files);
+            Desktop.WaitFor(() => desktop.Views(saved.Ids[2]) == 1);
+            Assert.Equal(Path.Combine(program.Photos, saved.Files[2]), desktop.Wallpaper);
+            Assert.Equal(new[] { saved.Files[0], saved.Files[2] }, program.WaitForSaved(now => now.Files.Count == 2 && now.Index == 1).Files);
+            // the last photo gone, Next wraps round to the first
+            program.Click(Item(1));
+            Desktop.WaitFor(() => desktop.Views(saved.Ids[0]) == 1);
+            File.Delete(Path.Combine(program.Photos, saved.Files[2]));
+            program.Click(Item(2));
+            Desktop.WaitFor(() => desktop.Views(saved.Ids[0]) == 2);
+            Assert.Equal(new[] { saved.Files[0] }, program.WaitForSaved(now => now.Files.Count == 1 && now.Index == 0).Files);
             program.Stop();
         }
     }
