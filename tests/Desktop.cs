@@ -85,10 +85,8 @@ namespace brinevo.Tests
             {
                 Thread.Sleep(1000);
             }
-            foreach (string photo in Directory.GetFiles(Edition))
-            {
-                File.Delete(photo);
-            }
+            Directory.Delete(Edition, true);
+            Directory.CreateDirectory(Edition);
             foreach (string photo in Directory.GetFiles(Path.Combine(Stubs, "photos"), "*.jpg"))
             {
                 File.Copy(photo, Path.Combine(Edition, Path.GetFileName(photo)));
@@ -191,9 +189,16 @@ namespace brinevo.Tests
             Field("flagIntervalMin").SetValue(app, int.MaxValue);
         }
 
+        // read as any other program may: sharing it with the program's writes (Mono keeps Windows' file sharing)
         public FileControl Saved
         {
-            get { return JsonConvert.DeserializeObject<FileControl>(File.ReadAllText(Path.Combine(Photos, "fileControl.json"))); }
+            get
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(Photos, "fileControl.json"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return JsonConvert.DeserializeObject<FileControl>(reader.ReadToEnd());
+                }
+            }
         }
 
         // waits until fileControl.json, read whole, meets the condition
