@@ -101,12 +101,12 @@ namespace brinevo
 
         public SysTrayApp()
         {
-            Thread workbAll = new Thread(() =>
+            Thread worker = new Thread(() =>
             {
                 retrieveLatestEdition();
             });
 
-            workbAll.Start();
+            worker.Start();
 
             trayMenu = new ContextMenu();
 
@@ -214,11 +214,11 @@ namespace brinevo
 
                     Console.WriteLine("New interval is now {0}", flagIntervalMin);
                     // save the control json
-                    Thread workbAll = new Thread(() =>
+                    Thread worker = new Thread(() =>
                     {
                         writeFileControlJson();
                     });
-                    workbAll.Start();
+                    worker.Start();
                 });
                 intervalMenuItem.RadioCheck = true;
                 if (interval == defaultIntervalMin)
@@ -268,11 +268,11 @@ namespace brinevo
                     rkApp.SetValue("Elvano", Application.ExecutablePath.ToString());
                 }
                 // save the control json
-                Thread workbAll = new Thread(() =>
+                Thread worker = new Thread(() =>
                 {
                     writeFileControlJson();
                 });
-                workbAll.Start();
+                worker.Start();
             });
             trayMenu.MenuItems.Add(launchAtStart);
             // Add a menu item option.
@@ -296,11 +296,11 @@ namespace brinevo
                     if ((flagFirstTime || DateTime.Now.Minute == 0))
                     {
                         // sync on the first run and at the top of every hour
-                        Thread workbAll = new Thread(() =>
+                        Thread worker = new Thread(() =>
                         {
                             retrieveLatestEdition();
                         });
-                        workbAll.Start();
+                        worker.Start();
                     }
 
                     if (flagFirstTime)
@@ -321,12 +321,12 @@ namespace brinevo
                         setWallpaper(curIndex);
                         curTimer = 0;
                         // set view count here:
-                        Thread workbAll = new Thread(() =>
+                        Thread worker = new Thread(() =>
                         {
                             incrementViewCount();
                             writeFileControlJson();
                         });
-                        workbAll.Start();
+                        worker.Start();
 
                     }
                 }
@@ -638,11 +638,11 @@ namespace brinevo
                         enableAllItem();
                     }
 
-                    Thread workbAll = new Thread(() =>
+                    Thread worker = new Thread(() =>
                     {
                         writeFileControlJson();
                     });
-                    workbAll.Start();
+                    worker.Start();
 
                 });
             ShowNotification(Strings.FinishedDownloadingPhotos);
@@ -732,24 +732,24 @@ namespace brinevo
             setWallpaper(curIndex);
             curTimer = 0;
 
-            Thread workbAll = new Thread(() =>
+            Thread worker = new Thread(() =>
             {
                 incrementViewCount();
                 writeFileControlJson();
             });
-            workbAll.Start();
+            worker.Start();
         }
         private void OnNext(object sender, EventArgs e)
         {
             curIndex = (curIndex + 1) % wallpaperImages.Count;
             setWallpaper(curIndex);
             curTimer = 0;
-            Thread workbAll = new Thread(() =>
+            Thread worker = new Thread(() =>
             {
                 incrementViewCount();
                 writeFileControlJson();
             });
-            workbAll.Start();
+            worker.Start();
         }
         private void OnExit(object sender, EventArgs e)
         {
