@@ -233,9 +233,7 @@ namespace brinevo
             // 4: "Set interval"
             //
             trayMenu.MenuItems.Add(setInterval);
-            var strLaunchAtStartup = Strings.LaunchAtStartup;
-
-            var launchAtStart = new MenuItem(strLaunchAtStartup);
+            var launchAtStart = new MenuItem(Strings.LaunchAtStartup);
             if (launchAtStartup)
             {
                 launchAtStart.Checked = true;
