@@ -64,11 +64,9 @@ namespace brinevo
             {
                 if (!mutex.WaitOne(0, false))
                 {
-                    {
-                        MessageBox.Show(Strings.MultipleInstances);
-                        Environment.Exit(Environment.ExitCode);
-                        return;
-                    }
+                    MessageBox.Show(Strings.MultipleInstances);
+                    Environment.Exit(Environment.ExitCode);
+                    return;
                 }
                 Application.Run(new SysTrayApp());
             }
